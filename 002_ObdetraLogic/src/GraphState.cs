@@ -1,0 +1,14 @@
+namespace Obdetra.Logic
+{
+    using Obdetra.API.Plegma;
+    
+    /// <summary>
+    /// Processing state of a graph; Pending is the default value.
+    /// </summary>
+    public enum GraphState
+    {
+        Pending,
+        OnHold,
+        Clean
+    }
+}

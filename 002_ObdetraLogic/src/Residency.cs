@@ -1,0 +1,14 @@
+namespace Obdetra.Logic
+{
+    using Obdetra.API.Plegma;
+
+    /// <summary>
+    /// Where a block runs; Unkown is the default value.
+    /// </summary>
+    public enum Residency
+    {
+        Unkown,
+        Cloud,
+        Node
+    }
+}
