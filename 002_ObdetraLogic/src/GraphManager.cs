@@ -465,13 +465,12 @@ namespace Obdetra.Logic
                     // ** heartbeat part of main
                     lock (heartbeatLocker)
                     {
-                        // Sleep only when neither queue has work. Waiting inside the lock releases
-                        // it, and a pulse sent between checks cannot be lost because producers
-                        // enqueue and pulse under this same lock. Invalidation sets no queue, so a
-                        // graph can stay queued for unload until another request or finished solve
-                        // arrives.
+                        // Sleep only when neither queue nor the invalidation set has work. Waiting
+                        // inside the lock releases it, and a pulse sent between checks cannot be
+                        // lost because producers enqueue and pulse under this same lock.
                         if (FinishedSolve.Count == 0
-                            && ActionRequestQueue.Count == 0)
+                            && ActionRequestQueue.Count == 0
+                            && InvalidatedGraphs.Count == 0)
                             Monitor.Wait(heartbeatLocker);
 
                         // Both queues are drained into the thread-local RTE and ATE so that
@@ -646,7 +645,7 @@ namespace Obdetra.Logic
                         }
 
                         // The state is read after SolveStep, or after Reset on failure. Clean and
-                        // OnHold results go back to the heartbeat to be saved. Dirty results are
+                        // OnHold results go back to the heartbeat to be saved. Pending results are
                         // queued again without waking the heartbeat.
                         var state = Wk.Graph.State;
                         switch (state)
@@ -659,7 +658,7 @@ namespace Obdetra.Logic
                                     Monitor.PulseAll(heartbeatLocker);
                                 }
                                 break;
-                            case GraphState.Dirty:
+                            case GraphState.Pending:
                                 submitSolverWork(Wk);
                                 break;
                             default:

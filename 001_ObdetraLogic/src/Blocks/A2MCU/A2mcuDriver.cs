@@ -39,6 +39,16 @@ namespace Obdetra.Logic.Blocks.A2MCU
         public A2mcuDriver(int InputCount, int OutputCount) : base(InputCount, OutputCount) { }
 
         /// <summary>
+        /// Requests of type Ctrl are handed on to HandleCtrlMsg.
+        /// </summary>
+        public override void HandleExternalActionRequest(ExternalActionRequestInfo RequestInfo)
+        {
+            base.HandleExternalActionRequest(RequestInfo);
+            if (RequestInfo.ActionType == eBlockActionType.Ctrl)
+                HandleCtrlMsg(RequestInfo);
+        }
+
+        /// <summary>
         /// Does nothing by default; drivers that react to control messages override it.
         /// </summary>
         public virtual void HandleCtrlMsg(ExternalActionRequestInfo RequestInfo)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Obdetra.API.Plegma;
+using Obdetra.Logic.Blocks.Things;
 
 namespace Obdetra.Logic.Blocks.A2MCU
 {

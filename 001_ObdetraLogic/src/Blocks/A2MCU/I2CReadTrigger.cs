@@ -13,7 +13,7 @@ namespace Obdetra.Logic.Blocks.A2MCU
     /// {"DeviceAddress":uint, "RegisterAddress" : uint, "ByteLength" : "uint"}
     /// </summary>
     [MinAcctLevel(eObdetraAccountAccessLevel.NooBee)]
-    [UIBasicInfo(IsVisible = true, FriendlyName = "I2CReadTrigger", StencilCategory = UIStencilCategory.Device, Description = "Triggers a read from any I2C peripheral", FriendlyImageSource = @"/Content/img/icons/Generic/lightning.png")]
+    [UIBasicInfo(IsVisible = true, FriendlyName = "I2CReadTrigger", StencilCategory = UIStencilCategory.A2MCU_Driver_Library, Description = "Triggers a read from any I2C peripheral", FriendlyImageSource = @"/Content/img/icons/Generic/lightning.png")]
     public class I2CReadTrigger : A2mcuDriverOut
     {
 
@@ -41,14 +41,14 @@ namespace Obdetra.Logic.Blocks.A2MCU
         #endregion
 
         #region Filters
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address", InspectorCategory = UIInspectorCategory.Settings, Description = "slave I2C device address to read from")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address", InspectorCategory = UIInspectorCategory.Configuration, Description = "slave I2C device address to read from")]
         public byte DeviceAddressConfig;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address", InspectorCategory = UIInspectorCategory.Settings, Description = "the address of the register to read")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address", InspectorCategory = UIInspectorCategory.Configuration, Description = "the address of the register to read")]
         public byte RegisterAddressConfig;
 
         [NonSerialized]
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Help, Description = "")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Description, Description = "")]
         public Markdown MarkDown = new Markdown()
         {
             Value =
@@ -102,13 +102,12 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
             // alone do not trigger one.
             if (ByteLength.IsConnected && ByteLength.IsTouched)
             {
-                // These casts assume boxed int and byte values; a value of any other boxed type
-                // throws InvalidCastException.
+                // The length cast assumes a boxed int; the addresses may arrive as int or byte.
                 var byteLength = (int)ByteLength.Value;
                 // A connected input overrides the inspector setting, even if that input has not
                 // been touched.
-                byte diAddrVal = (DevAddr.IsConnected) ? (byte)DevAddr.Value : DeviceAddressConfig;
-                byte regAddrVal = (Register.IsConnected) ? (byte)Register.Value : RegisterAddressConfig;
+                byte diAddrVal = (DevAddr.IsConnected) ? Convert.ToByte(DevAddr.Value) : DeviceAddressConfig;
+                byte regAddrVal = (Register.IsConnected) ? Convert.ToByte(Register.Value) : RegisterAddressConfig;
                 var readCmd = new I2CCommand()
                 {
                     devaddress = diAddrVal,
@@ -120,7 +119,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
                 // Each trigger sends a one-item JSON list, overwriting the previous output value.
                 Commands.Value = new List<I2CCommand>() { readCmd }.ToJSON();
             }
-            yield return BlockState.Running;
+            yield return BlockState.Clean;
         }
     }
 

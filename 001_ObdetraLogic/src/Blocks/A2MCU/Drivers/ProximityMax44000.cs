@@ -6,7 +6,7 @@ using Obdetra.Logic.Descriptors;
 namespace Obdetra.Logic.Blocks.A2MCU.Drivers
 {
     [MinAcctLevel(eObdetraAccountAccessLevel.NooBee)]
-    [UIBasicInfo(IsVisible = true, FriendlyName = "Proximity Sensor (MAX44000)", StencilCategory = UIStencilCategory.Device, Description = "Reads and decodes proximity data from the I2C bus", FriendlyImageSource = @"/Content/img/icons/Generic/thing-proximity.png")]
+    [UIBasicInfo(IsVisible = true, FriendlyName = "Proximity Sensor (MAX44000)", StencilCategory = UIStencilCategory.A2MCU_Driver_Library, Description = "Reads and decodes proximity data from the I2C bus", FriendlyImageSource = @"/Content/img/icons/Generic/thing-proximity.png")]
     public class ProximityMax44000 : A2mcuDriverIn
     {
         #region I/O
@@ -24,10 +24,10 @@ namespace Obdetra.Logic.Blocks.A2MCU.Drivers
         #endregion
 
         #region Filters
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address filter", InspectorCategory = UIInspectorCategory.Settings, Description = "slave I2C device address to read from")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address filter", InspectorCategory = UIInspectorCategory.Configuration, Description = "slave I2C device address to read from")]
         public byte DeviceAddressConfig = 0x4A;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address filter", InspectorCategory = UIInspectorCategory.Settings, Description = "the address of the register to read from")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address filter", InspectorCategory = UIInspectorCategory.Configuration, Description = "the address of the register to read from")]
         public byte RegisterAddressConfig = 0x16;
 
         /// <summary>
@@ -41,11 +41,11 @@ namespace Obdetra.Logic.Blocks.A2MCU.Drivers
             LED_DRV_110 = 0x0F
         }
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "LED Driver", InspectorCategory = UIInspectorCategory.Settings, IsReadonly = true, Description = "LED Driver")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "LED Driver", InspectorCategory = UIInspectorCategory.Configuration, IsReadonly = true, Description = "LED Driver")]
         public eLedDrv LedDrv = eLedDrv.LED_DRV_50;
 
         [NonSerialized]
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Help, Description = "")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Description, Description = "")]
         public Markdown MarkDown = new Markdown()
         {
             Value =
@@ -113,7 +113,7 @@ This block receives proximity data from an I2C bus in its input and decodes them
                 }
             }
 
-            yield return BlockState.Running;
+            yield return BlockState.Clean;
         }
 
         /// <summary>

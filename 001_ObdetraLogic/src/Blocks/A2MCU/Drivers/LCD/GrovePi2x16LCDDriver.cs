@@ -7,7 +7,7 @@ using Obdetra.Logic.Descriptors;
 namespace Obdetra.Logic.Blocks.A2MCU.Drivers.LCD
 {
     [MinAcctLevel(eObdetraAccountAccessLevel.NooBee)]
-    [UIBasicInfo(IsVisible = true, FriendlyName = "LCDDriver", StencilCategory = UIStencilCategory.Device, Description = "Configures and drives an I2C LCD thing", FriendlyImageSource = @"/Content/img/icons/Generic/lcd-icon.png")]
+    [UIBasicInfo(IsVisible = true, FriendlyName = "LCDDriver", StencilCategory = UIStencilCategory.A2MCU_Driver_Library, Description = "Configures and drives an I2C LCD thing", FriendlyImageSource = @"/Content/img/icons/Generic/lcd-icon.png")]
     public class GrovePi2x16LCDDriver : A2mcuDriverOut
     {
         #region InputsOutputs
@@ -33,24 +33,24 @@ namespace Obdetra.Logic.Blocks.A2MCU.Drivers.LCD
         #endregion
 
         #region Filters
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Device RGB Address", InspectorCategory = UIInspectorCategory.Settings, Description = "specify the rgb device address of lcd")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Device RGB Address", InspectorCategory = UIInspectorCategory.Configuration, Description = "specify the rgb device address of lcd")]
         public byte RGBAddress = 0b_1100010;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Device LCD Address", InspectorCategory = UIInspectorCategory.Settings, Description = "specify the text device address of lcd")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Device LCD Address", InspectorCategory = UIInspectorCategory.Configuration, Description = "specify the text device address of lcd")]
         public byte LCDAddress = 0b_0111110;
 
-        [UIBasicInfo(IsVisible = false, FriendlyName = "TextRegister", InspectorCategory = UIInspectorCategory.Settings, Description = "Prescaled Text Register")]
+        [UIBasicInfo(IsVisible = false, FriendlyName = "TextRegister", InspectorCategory = UIInspectorCategory.Configuration, Description = "Prescaled Text Register")]
         public byte TextRegister = 0b_01000000;
 
         /// <summary>
         /// Registers for red, green and blue in the order the colour string lists them; the array
         /// length caps how many parts are sent.
         /// </summary>
-        [UIBasicInfo(IsVisible = false, FriendlyName = "ColorRegisters", InspectorCategory = UIInspectorCategory.Settings, Description = "Prescaled Color Register")]
+        [UIBasicInfo(IsVisible = false, FriendlyName = "ColorRegisters", InspectorCategory = UIInspectorCategory.Configuration, Description = "Prescaled Color Register")]
         public byte[] RgbRegisters = new byte[] { 0x04, 0x03, 0x02 };
 
         [NonSerialized]
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Help, Description = "")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Description, Description = "")]
         public Markdown MarkDown = new Markdown
         {
             Value =
@@ -152,7 +152,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
                         {
                             devaddress = RGBAddress,
                             register = RgbRegisters[i],
-                            value = BitConverter.GetBytes(r.ParseToByte()),
+                            value = BitConverter.GetBytes((short)r.ParseToByte()),
                             IsWrite = true,
                             ReadLength = 0
                         };
@@ -218,7 +218,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
                 }
                 LCDCommands.Value = lcdCommands.ToJSON();
             }
-            yield return BlockState.Running;
+            yield return BlockState.Clean;
         }
 
         /// <summary>

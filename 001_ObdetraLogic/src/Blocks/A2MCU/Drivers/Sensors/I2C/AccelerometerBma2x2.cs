@@ -8,7 +8,7 @@ using Obdetra.Logic.Descriptors;
 namespace Obdetra.Logic.Blocks.A2MCU.Drivers.Sensors.I2C
 {
     [MinAcctLevel(eObdetraAccountAccessLevel.NooBee)]
-    [UIBasicInfo(IsVisible = true, FriendlyName = "Accelerometer (BMA2x2)", StencilCategory = UIStencilCategory.Device, Description = "Reads and decodes accelerometer data from the I2C bus", FriendlyImageSource = @"/Content/img/icons/Generic/accelerometer.jpg")]
+    [UIBasicInfo(IsVisible = true, FriendlyName = "Accelerometer (BMA2x2)", StencilCategory = UIStencilCategory.A2MCU_Driver_Library, Description = "Reads and decodes accelerometer data from the I2C bus", FriendlyImageSource = @"/Content/img/icons/Generic/accelerometer.jpg")]
     public class AccelerometerBma2x2 : A2mcuDriverIn
     {
         #region Inputs and Outputs
@@ -36,20 +36,20 @@ namespace Obdetra.Logic.Blocks.A2MCU.Drivers.Sensors.I2C
         #endregion
 
         #region Filters
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address filter", InspectorCategory = UIInspectorCategory.Settings, Description = "slave I2C device address to read from")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Slave Address filter", InspectorCategory = UIInspectorCategory.Configuration, Description = "slave I2C device address to read from")]
         public byte DeviceAddressConfig = 0x10;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address filter", InspectorCategory = UIInspectorCategory.Settings, Description = "the address of the register to read from")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Register Address filter", InspectorCategory = UIInspectorCategory.Configuration, Description = "the address of the register to read from")]
         public byte RegisterAddressConfig = 0x2;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Accelerometer Range", InspectorCategory = UIInspectorCategory.Settings, IsReadonly = true, Description = "The range to configure the accelerometer at, in g's")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Accelerometer Range", InspectorCategory = UIInspectorCategory.Configuration, IsReadonly = true, Description = "The range to configure the accelerometer at, in g's")]
         public byte Range = 0x4;
 
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Bits per axis", InspectorCategory = UIInspectorCategory.Settings, IsReadonly = true, Description = "The length of each axis sample in bits")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Bits per axis", InspectorCategory = UIInspectorCategory.Configuration, IsReadonly = true, Description = "The length of each axis sample in bits")]
         public byte BitsPerAxis = 0x0C;
 
         [NonSerialized]
-        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Help, Description = "")]
+        [UIBasicInfo(IsVisible = true, FriendlyName = "Description", InspectorCategory = UIInspectorCategory.Description, Description = "")]
         public Markdown MarkDown = new Markdown
         {
             Value =
@@ -131,8 +131,8 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
                                         Data = new SpikeDriconfInputI2c() {
                                             IrqId = 0,
                                             SamplingPeriodMs = 500u,
-                                            RegisterAddress = DeviceAddressConfig,
-                                            SlaveAddress = RegisterAddressConfig,
+                                            RegisterAddress = RegisterAddressConfig,
+                                            SlaveAddress = DeviceAddressConfig,
                                             Length = 6
                                         },
                                     },
@@ -171,7 +171,7 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
                     AccelerationZ.Value = GetGValue(i2cCommand.value[5], i2cCommand.value[4]);
                 }
             }
-            yield return BlockState.Running;
+            yield return BlockState.Clean;
         }
 
         /// <summary>

@@ -1,0 +1,9 @@
+namespace Obdetra.Logic
+{
+    /// <summary>
+    /// A named group of a block's IOs.
+    /// </summary>
+    public class IOCategory
+    {
+    }
+}
