@@ -42,19 +42,20 @@ namespace Obdetra.Logic.Blocks.Things
         public override void HandleExternalActionRequest(ExternalActionRequestInfo RequestInfo)
         {
             base.HandleExternalActionRequest(RequestInfo);
-            if (!IsThingIn || !(RequestInfo.ActionData is PortUpdateMessage))
-                return;
-            var msg = (PortUpdateMessage)RequestInfo.ActionData;
-            var output = _Outputs[msg.IoIndex];
-            output.Value = output.IOType == typeof(string) ? msg.PortState : JsonConvert.DeserializeObject(msg.PortState, output.IOType);
+            if (IsThingIn && RequestInfo.ActionData is PortUpdateMessage msg)
+            {
+                var output = _Outputs[msg.IoIndex];
+                output.Value = output.IOType == typeof(string) ? msg.PortState : JsonConvert.DeserializeObject(msg.PortState, output.IOType);
+            }
         }
 
         /// <summary>
-        /// A ThingOut sends each touched input to the thing as a PortUpdateMessage.
+        /// A ThingOut sends each touched input to the thing as a PortUpdateMessage (a ThingIn has no
+        /// inputs).
         /// </summary>
         protected override IEnumerable<BlockState> Solve()
         {
-            foreach (var input in Inputs.Where(io => IsThingOut && io.IsTouched))
+            foreach (var input in Inputs.Where(io => io.IsTouched))
             {
                 var msg = new PortUpdateMessage()
                 {
