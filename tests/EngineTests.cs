@@ -165,11 +165,13 @@ namespace Obdetra.Logic.Tests
             using (host)
             {
                 Assert.Equal(GraphState.OnHold, host.Send(0, "go"));
+                var expired = sleeper.Token;
                 Thread.Sleep(20);
-                host.Manager.RequestInternalGraphAction(sleeper.BlockKey, sleeper.Token, "late");
+                host.Manager.RequestInternalGraphAction(sleeper.BlockKey, expired, "late");
 
-                Host.WaitFor(() => sleeper.State == BlockState.Pending);
-                Assert.Equal(GraphState.Pending, host.Graph.State);
+                // Solve starts over and takes a new token.
+                Assert.Equal(GraphState.OnHold, host.NextSave().State);
+                Assert.NotEqual(expired, sleeper.Token);
                 Assert.Empty(sleeper.WokeWith);
             }
         }

@@ -341,6 +341,8 @@ namespace Obdetra.Logic
                         if (!b.ConsumeInternalActionToken(i.InternalActionToken, out tok))
                         {
                             //Graph is actively waiting for an action token, but someone else got to it first
+                            // An expired token has reset and touched the block: it is solved again.
+                            dirty |= b.State == BlockState.Pending;
                             continue;
                         }
 
@@ -416,8 +418,9 @@ namespace Obdetra.Logic
                 }
             }
 
-            // Solve work is only submitted after at least one handler ran without throwing. A
-            // graph whose handlers all failed is neither solved nor saved here.
+            // Solve work is only submitted after at least one handler ran without throwing or an
+            // expired token touched its block. A graph whose handlers all failed is neither solved
+            // nor saved here.
             if (dirty)
                 submitSolverWork(graph);
 
