@@ -66,13 +66,13 @@ namespace Obdetra.Logic.Tests
         public void OrderByUIInspectorCategoryReindexesByNameAndDropsDynamicEntries()
         {
             var descriptor = new PropertyDescriptor();
-            descriptor.Categories.AddRange(new[] { Category(3, "Configuration"), Category(1, "Description"), Category(7, "Live", true) });
-            descriptor.Fields.AddRange(new[] { Field(1, "Help"), Field(3, "Address"), Field(7, "Live"), Field(3, "Dynamic", IsDynamic: true) });
+            descriptor.Categories.AddRange(new[] { Category(3, "Configuration"), Category(1, "Appearance"), Category(0, "Description"), Category(7, "Live", true) });
+            descriptor.Fields.AddRange(new[] { Field(0, "Help"), Field(1, "Style"), Field(3, "Address"), Field(7, "Live"), Field(3, "Dynamic", IsDynamic: true) });
 
             descriptor.OrderByUIInspectorCategory();
 
-            Assert.Equal(new[] { (1, "Configuration"), (3, "Description") }, descriptor.Categories.Select(c => (c.Index, c.Name)));
-            Assert.Equal(new[] { (1, "Address"), (3, "Help") }, descriptor.Fields.Select(f => (f.CategoryIndex, f.MemberName)));
+            Assert.Equal(new[] { (0, "Appearance"), (1, "Configuration"), (3, "Description") }, descriptor.Categories.Select(c => (c.Index, c.Name)));
+            Assert.Equal(new[] { (0, "Style"), (1, "Address"), (3, "Help") }, descriptor.Fields.Select(f => (f.CategoryIndex, f.MemberName)));
         }
     }
 }

@@ -308,13 +308,13 @@ namespace Obdetra.Logic.Descriptors
             {
                 return UIInspectorCategory.Appearance;
             }
-            else if (Name.Contains(Enum.GetName(typeof(UIInspectorCategory), UIInspectorCategory.Configuration)))
-            {
-                return UIInspectorCategory.Configuration;
-            }
             else if (Name.Contains("hardware", false))
             {
                 return UIInspectorCategory.Hardware_Configuration;
+            }
+            else if (Name.Contains(Enum.GetName(typeof(UIInspectorCategory), UIInspectorCategory.Configuration)))
+            {
+                return UIInspectorCategory.Configuration;
             }
             else if (Name.Contains(Enum.GetName(typeof(UIInspectorCategory), UIInspectorCategory.Description)))
             {
@@ -329,15 +329,16 @@ namespace Obdetra.Logic.Descriptors
 
         /// <summary>
         /// Merges newProperties into this descriptor. Changes are built on copies and applied only
-        /// when every step succeeds; on false, Fields and Categories keep their normalized state
-        /// from OrderByUIInspectorCategory.
+        /// when every step succeeds; on false, Fields and Categories keep the state that
+        /// OrderByUIInspectorCategory left, which is partial when it failed.
         /// </summary>
         public bool Update(PropertyDescriptor newProperties)
         {
             bool UpdateSucceeded = true;
             // Normalizes indices and drops dynamic entries first so category indices are
             // comparable with the incoming set.
-            OrderByUIInspectorCategory();
+            if (!OrderByUIInspectorCategory())
+                return false;
 
             List<PropertyCategoryDescriptor> NewCategories = new List<PropertyCategoryDescriptor>();
             List<PropertyFieldDescriptor> NewFields = new List<PropertyFieldDescriptor>();
@@ -433,10 +434,10 @@ namespace Obdetra.Logic.Descriptors
 
         /// <summary>
         /// Re-derives each category's index from its name and moves the fields along with it, then
-        /// sorts both lists by index. Exceptions are traced and swallowed, which can leave the
+        /// sorts both lists by index. An exception is traced and returns false, and can leave the
         /// lists partially re-indexed.
         /// </summary>
-        public void OrderByUIInspectorCategory()
+        public bool OrderByUIInspectorCategory()
         {
             try
             {
@@ -448,6 +449,9 @@ namespace Obdetra.Logic.Descriptors
                     int newIndex;
                     bool RestoredOldInspectorIndices = true;
                     PropertyCategoryDescriptor firstCategory = null;
+                    // Each field keeps the index it held before this pass, so a field already moved
+                    // is not moved again by a later category whose old index equals its new one.
+                    var oldFieldIndices = Fields.Select(x => x.CategoryIndex).ToList();
 
                     foreach (var cat in Categories)
                     {
@@ -467,7 +471,7 @@ namespace Obdetra.Logic.Descriptors
 
                         // Fields are moved before cat.Index changes, because the match uses the
                         // old index.
-                        Fields.ForEach(x => { if (x.CategoryIndex == cat.Index) { x.CategoryIndex = newIndex; } });
+                        for (int i = 0; i < Fields.Count; i++) { if (oldFieldIndices[i] == cat.Index) { Fields[i].CategoryIndex = newIndex; } }
                         cat.Index = newIndex;
                     }
 
@@ -494,7 +498,9 @@ namespace Obdetra.Logic.Descriptors
             catch (Exception ex)
             {
                 ex.TraceErrorException();
+                return false;
             }
+            return true;
         }
 
         /// <summary>
