@@ -468,10 +468,12 @@ namespace Obdetra.Logic
                     // ** heartbeat part of main
                     lock (heartbeatLocker)
                     {
-                        // Sleep only when neither queue nor the invalidation set has work. Waiting
-                        // inside the lock releases it, and a pulse sent between checks cannot be
-                        // lost because producers enqueue and pulse under this same lock.
-                        if (FinishedSolve.Count == 0
+                        // Sleep only while running and when neither queue nor the invalidation set
+                        // has work. Waiting inside the lock releases it, and a pulse sent between
+                        // checks cannot be lost because producers, and Stop, set their work or flag
+                        // before pulsing under this same lock.
+                        if (isRunning
+                            && FinishedSolve.Count == 0
                             && ActionRequestQueue.Count == 0
                             && InvalidatedGraphs.Count == 0)
                             Monitor.Wait(heartbeatLocker);
