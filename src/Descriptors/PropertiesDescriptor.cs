@@ -5,6 +5,7 @@ namespace Obdetra.Logic.Descriptors
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Diagnostics.CodeAnalysis;
+    using System.Drawing;
     using System.Linq;
     using System.Reflection;
     using System.Globalization;
@@ -61,7 +62,7 @@ namespace Obdetra.Logic.Descriptors
             EditTypeMapping.Add(typeof(float),              PropertyEditType.Text);
             EditTypeMapping.Add(typeof(Double),             PropertyEditType.Number);
             EditTypeMapping.Add(typeof(Int16),              PropertyEditType.Number);
-            EditTypeMapping.Add(typeof(YColor),             PropertyEditType.Color);
+            EditTypeMapping.Add(typeof(Color),              PropertyEditType.Color);
             EditTypeMapping.Add(typeof(bool),               PropertyEditType.Toggle);
             EditTypeMapping.Add(typeof(string[]),           PropertyEditType.StringList);
             EditTypeMapping.Add(typeof(int[]),              PropertyEditType.NumberList);
@@ -225,14 +226,14 @@ namespace Obdetra.Logic.Descriptors
             if (obj.GetType().IsEnum)
                 return Enum.GetName(obj.GetType(), obj);
 
-            // Matched on the short type name, so any type named "Color" is cast to YColor here.
+            // Matched on the short type name, so another type named "Color" fails this cast.
             switch (obj.GetType().Name)
             {
                 case "TimeSpan":
                     return obj.ToStringInvariant();
 
                 case "Color":
-                    YColor c = (YColor)obj;
+                    Color c = (Color)obj;
                     // Alpha comes first: a color with A=255, R=16, G=32, B=48 becomes "#FF102030".
                     return String.Format("#{0}{1}{2}{3}", c.A.ToString("X2", CultureInfo.InvariantCulture), c.R.ToString("X2", CultureInfo.InvariantCulture), c.G.ToString("X2", CultureInfo.InvariantCulture), c.B.ToString("X2", CultureInfo.InvariantCulture));
 
