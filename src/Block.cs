@@ -376,8 +376,8 @@ namespace Obdetra.Logic
             {
                 // Internal sleeps carry an action token, so the wake-up is dropped if the token
                 // was cleared by a reset or by the end of the solve round.
-                int bcol = this.GetInternalActionToken();
-                return GraphManager.SleepManager.SleepInternal(this, bcol, ActionID, ActionData, sleepTime);
+                int token = this.GetInternalActionToken();
+                return GraphManager.SleepManager.SleepInternal(this, token, ActionID, ActionData, sleepTime);
             }
             else
                 return GraphManager.SleepManager.SleepExternal(this, ActionID, ActionData, sleepTime);

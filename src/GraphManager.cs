@@ -324,7 +324,7 @@ namespace Obdetra.Logic
                 lock (graph.InternalActionQueue)
                 {
                     //select blocks that are on hold
-                    var glist = graph.Blocks.Where(p => p.State == BlockState.OnHold).ToHashSet();
+                    var onHoldBlocks = graph.Blocks.Where(p => p.State == BlockState.OnHold).ToHashSet();
                     foreach (var i in graph.InternalActionQueue)
                     {
                         if (!graph.BlockLookup.TryGetValue(i.BlockKey.BlockId, out b))
@@ -332,7 +332,7 @@ namespace Obdetra.Logic
                             DebugEx.Assert("Block is not valid");
                             continue;
                         }
-                        if (!glist.Contains(b))
+                        if (!onHoldBlocks.Contains(b))
                         {
                             DebugEx.Assert("Block received an internal event while not being on hold", true, true);
                             continue;
@@ -457,8 +457,8 @@ namespace Obdetra.Logic
 
         void HeartBeatEntryPoint()
         {
-            var ATE = new Queue<SolverWorkItem>();
-            var RTE = new Queue<ActionRequest[]>();
+            var finishedWork = new Queue<SolverWorkItem>();
+            var requestsToRoute = new Queue<ActionRequest[]>();
             Action SolverEntryPoint = solverEntryPoint;
 
             while (isRunning)
@@ -478,20 +478,20 @@ namespace Obdetra.Logic
                             && InvalidatedGraphs.Count == 0)
                             Monitor.Wait(heartbeatLocker);
 
-                        // Both queues are drained into the thread-local RTE and ATE so that
-                        // routing, serving and saving below run without holding heartbeatLocker.
-                        // Producers and solvers are therefore never blocked behind a Loader or
-                        // Saver call.
+                        // Both queues are drained into the thread-local requestsToRoute and
+                        // finishedWork so that routing, serving and saving below run without
+                        // holding heartbeatLocker. Producers and solvers are therefore never
+                        // blocked behind a Loader or Saver call.
                         if (ActionRequestQueue.Count > 0)
                         {
                             foreach (var item in ActionRequestQueue)
-                                RTE.Enqueue(item);
+                                requestsToRoute.Enqueue(item);
                             ActionRequestQueue.Clear();
                         }
                         if (FinishedSolve.Count > 0)
                         {
                             foreach (var item in FinishedSolve)
-                                ATE.Enqueue(item);
+                                finishedWork.Enqueue(item);
                             FinishedSolve.Clear();
                         }
                     }
@@ -513,18 +513,18 @@ namespace Obdetra.Logic
                             // through Loader.
                             PendingActionGraphSet.RemoveWhere(g => g.GraphKey == key);
 
-                            // ATE is only rebuilt when it holds work for this key. For example,
-                            // with work for keys A, B, A and B invalidated, the queue becomes A, A
-                            // and keeps its order.
-                            var wk = ATE.FirstOrDefault(wi => wi.Graph.GraphKey == key);
+                            // finishedWork is only rebuilt when it holds work for this key. For
+                            // example, with work for keys A, B, A and B invalidated, the queue
+                            // becomes A, A and keeps its order.
+                            var wk = finishedWork.FirstOrDefault(wi => wi.Graph.GraphKey == key);
                             if (wk != null)
                             {
-                                var tmp = ATE.ToArray();
-                                ATE.Clear();
+                                var tmp = finishedWork.ToArray();
+                                finishedWork.Clear();
 
                                 foreach (var item in tmp)
                                     if (item.Graph.GraphKey != key)
-                                        ATE.Enqueue(item);
+                                        finishedWork.Enqueue(item);
                             }
 
                             //unload & save
@@ -536,12 +536,12 @@ namespace Obdetra.Logic
                     }
 
                     // ** Go over any finished solver tasks 
-                    while (ATE.Count > 0)
+                    while (finishedWork.Count > 0)
                     {
                         // Taking the graph out of PendingSolveGraphs is what lets
                         // _ServeGraphActionRequests handle it again. A graph's queued actions wait
                         // until its solve work comes back here.
-                        var work = ATE.Dequeue();
+                        var work = finishedWork.Dequeue();
                         PendingSolveGraphs.Remove(work.Graph);
 
                         var Request = new GraphSaveRequestData()
@@ -555,9 +555,9 @@ namespace Obdetra.Logic
                     }
 
                     // ** Serve any action requests
-                    while (RTE.Count > 0)
+                    while (requestsToRoute.Count > 0)
                     {
-                        var c = RTE.Dequeue();
+                        var c = requestsToRoute.Dequeue();
                         _RouteActionRequest(c);
                     }
 
@@ -701,15 +701,15 @@ namespace Obdetra.Logic
             }
             // The resolver is chosen by the key's exact runtime type. Base types and interfaces
             // are not matched.
-            var resovler = Resolvers.TryGetOrDefault(ResolutionKey.GetType(), null);
-            if (resovler == null)
+            var resolver = Resolvers.TryGetOrDefault(ResolutionKey.GetType(), null);
+            if (resolver == null)
             { 
                 return Default;
             }
 
             try
             {
-                var res = resovler(ResolutionKey);
+                var res = resolver(ResolutionKey);
                 // A resolver result that does not cast to T throws here and returns Default
                 // instead.
                 return (T)res;

@@ -448,7 +448,7 @@ namespace Obdetra.Logic.Descriptors
                 {
                     //flatten both propertyInspector Fields and Categories Lists by assigning their shared index.
                     int newIndex;
-                    bool RestoredOldInspectorIndices = true;
+                    bool IsFirstCategory = true;
                     PropertyCategoryDescriptor firstCategory = null;
                     // Each field keeps the index it held before this pass, so a field already moved
                     // is not moved again by a later category whose old index equals its new one.
@@ -458,9 +458,9 @@ namespace Obdetra.Logic.Descriptors
                     {
                         // The first category is parked at -1 so its new index cannot collide with
                         // one already held by a later category during remapping.
-                        if (RestoredOldInspectorIndices)
+                        if (IsFirstCategory)
                         {
-                            RestoredOldInspectorIndices = false;
+                            IsFirstCategory = false;
                             newIndex = -1;
                             firstCategory = cat;
                         }
@@ -477,7 +477,7 @@ namespace Obdetra.Logic.Descriptors
                     }
 
                     //to maintain compatibility with devices that have old block versions
-                    if (firstCategory != null && !RestoredOldInspectorIndices)
+                    if (firstCategory != null && !IsFirstCategory)
                     {
                         // Second pass: the parked first category and its fields now get their real
                         // index.

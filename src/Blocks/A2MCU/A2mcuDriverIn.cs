@@ -40,10 +40,10 @@ namespace Obdetra.Logic.Blocks.A2MCU
             base.Validate(ResultOutput);
 
             ///determine ThingKey
-            var dthc = Commands.ConnectedOutput?.OwnerBlock as BaseThings;
+            var drivingThing = Commands.ConnectedOutput?.OwnerBlock as BaseThings;
             // Both conditional accesses let an unconnected input or a non-thing source fall
             // through with a null key instead of throwing.
-            var thingKey = dthc?.Thing?.ThingKey;
+            var thingKey = drivingThing?.Thing?.ThingKey;
             if (thingKey != null)
             {
                 DrivingThingKeys.Add(thingKey);

@@ -36,14 +36,14 @@ namespace Obdetra.Logic.Blocks.A2MCU
             base.Validate(ResultOutput);
 
             ///determine ThingKey
-            foreach (var conot in Commands.ConnectedInput)
+            foreach (var connectedInput in Commands.ConnectedInput)
             {
-                if (conot.OwnerBlock.IsThingOut)
+                if (connectedInput.OwnerBlock.IsThingOut)
                 {
                     // IsThingOut is assumed to mean the owner is a BaseThings with a Thing; if
                     // either is null this line throws.
-                    var dthc = conot.OwnerBlock as BaseThings;
-                    var thingKey = dthc.Thing.ThingKey;
+                    var drivingThing = connectedInput.OwnerBlock as BaseThings;
+                    var thingKey = drivingThing.Thing.ThingKey;
                     DrivingThingKeys.Add(thingKey);
                 }
             }

@@ -106,11 +106,11 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
                 var byteLength = (int)ByteLength.Value;
                 // A connected input overrides the inspector setting, even if that input has not
                 // been touched.
-                byte diAddrVal = (DevAddr.IsConnected) ? Convert.ToByte(DevAddr.Value) : DeviceAddressConfig;
+                byte devAddrVal = (DevAddr.IsConnected) ? Convert.ToByte(DevAddr.Value) : DeviceAddressConfig;
                 byte regAddrVal = (Register.IsConnected) ? Convert.ToByte(Register.Value) : RegisterAddressConfig;
                 var readCmd = new I2CCommand()
                 {
-                    devaddress = diAddrVal,
+                    devaddress = devAddrVal,
                     register = regAddrVal,
                     IsWrite = false,
                     ReadLength = byteLength,

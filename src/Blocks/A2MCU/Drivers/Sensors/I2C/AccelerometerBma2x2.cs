@@ -112,9 +112,9 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
         {
             _multiplier = GetMultiplier();
             // Only the first driving thing is configured, even when several keys were collected.
-            var dthkey = DrivingThingKeys.FirstOrDefault();
+            var drivingThingKey = DrivingThingKeys.FirstOrDefault();
 
-            if (dthkey != null)
+            if (drivingThingKey != null)
             {
                 A2mcuSequencedCommands init = new A2mcuSequencedCommands()
                 {
@@ -124,7 +124,7 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
                                 new A2mcuCtrl() {
                                     Type = eA2mcuCtrlType.D2A_DriverConfig,
                                     BlockKey = BlockKey,
-                                    ThingKey = dthkey,
+                                    ThingKey = drivingThingKey,
                                     Data = new SpikeDriconf()
                                     {
                                         Type = eSpikeDriconfTypes.InputI2c,
