@@ -278,8 +278,7 @@ namespace Obdetra.Logic
 
         public int GetInternalActionToken(TimeSpan? expire = null, int CustomIdentifier = -1, object CustomObject = null)
         {
-            ActionTokenInfo tkInfo;
-            return GetInternalActionToken(out tkInfo, expire, CustomIdentifier, CustomObject);
+            return GetInternalActionToken(out _, expire, CustomIdentifier, CustomObject);
         }
         /// <summary>
         /// Token IDs come from a counter that only increases and is never reset, so they are unique
@@ -291,17 +290,16 @@ namespace Obdetra.Logic
             lock (PendingEventTokens)
             {
                 tokenCnt++;
-                int tokenCntClosure = tokenCnt;
                 tokenInfo = new ActionTokenInfo()
                 {
-                    ID = tokenCntClosure,
+                    ID = tokenCnt,
                     Expire = expire,
                     CustomIdentifier = CustomIdentifier,
                     CustomObject = CustomObject,
                     Timestamp = DateTime.UtcNow,
                 };
-                PendingEventTokens.Add(tokenCntClosure, tokenInfo);
-                return tokenCntClosure;
+                PendingEventTokens.Add(tokenCnt, tokenInfo);
+                return tokenCnt;
             }
         }
 

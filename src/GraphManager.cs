@@ -357,7 +357,7 @@ namespace Obdetra.Logic
                         {
                             //invoke library
                             b.HandleInternalActionRequest(ainfo);
-                            dirty |= true;
+                            dirty = true;
                             b.Touch();
                             graph.InternalActionRequestTimestamp = i.Timestamp;
                         }
@@ -403,7 +403,7 @@ namespace Obdetra.Logic
                                 {
                                     //invoke library
                                     handler.HandleExternalActionRequest(info);
-                                    dirty |= true;
+                                    dirty = true;
                                     b.Touch();
                                     graph.ExternalActionRequestTimestamp = request.Timestamp;
                                 }
@@ -459,7 +459,6 @@ namespace Obdetra.Logic
         {
             var finishedWork = new Queue<SolverWorkItem>();
             var requestsToRoute = new Queue<ActionRequest[]>();
-            Action SolverEntryPoint = solverEntryPoint;
 
             while (isRunning)
             {
@@ -557,8 +556,7 @@ namespace Obdetra.Logic
                     // ** Serve any action requests
                     while (requestsToRoute.Count > 0)
                     {
-                        var c = requestsToRoute.Dequeue();
-                        _RouteActionRequest(c);
+                        _RouteActionRequest(requestsToRoute.Dequeue());
                     }
 
                     // ** serve action requests
@@ -567,7 +565,7 @@ namespace Obdetra.Logic
                         // A graph leaves the set only when its external queue is empty. A graph
                         // that is being solved, or that is not Clean, stays and is retried on
                         // every heartbeat.
-                        PendingActionGraphSet.RemoveWhere(graph => { var r = _ServeGraphActionRequests(graph); return r; });
+                        PendingActionGraphSet.RemoveWhere(_ServeGraphActionRequests);
                     }
 
                     // ** Spawn local solving tasks work
@@ -581,7 +579,7 @@ namespace Obdetra.Logic
                             // items it is 3 tasks.
                             for (int i = 0; i < Extensions.ClampCeil(PendingSolve.Count, Environment.ProcessorCount * 4); i++)
                             {
-                                Task.Run(SolverEntryPoint);
+                                Task.Run(solverEntryPoint);
                             }
                         }
                     }
@@ -652,8 +650,7 @@ namespace Obdetra.Logic
                         // The state is read after SolveStep, or after Reset on failure. Clean and
                         // OnHold results go back to the heartbeat to be saved. Pending results are
                         // queued again without waking the heartbeat.
-                        var state = Wk.Graph.State;
-                        switch (state)
+                        switch (Wk.Graph.State)
                         {
                             case GraphState.Clean:
                             case GraphState.OnHold:
@@ -737,7 +734,7 @@ namespace Obdetra.Logic
                         continue;
                     
                     //create instance
-                    var Lib = (Activator.CreateInstance(type, this)) as Librarian;
+                    var Lib = Activator.CreateInstance(type, this) as Librarian;
                     if (Lib == null)
                     {
                         DebugEx.Assert("Failed to create instance for librarian type " + type);
@@ -850,8 +847,7 @@ namespace Obdetra.Logic
                 }
 
                 //wait for heartbeat thread to exit
-                if (HeartBeatTask != null)
-                    HeartBeatTask?.Join(2000);
+                HeartBeatTask?.Join(2000);
                 HeartBeatTask = null;
 
                 SleepManager.Deinitialize();

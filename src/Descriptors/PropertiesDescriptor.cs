@@ -123,7 +123,7 @@ namespace Obdetra.Logic.Descriptors
             UIInspectorCategories = UIInspectorCategories.Distinct().OrderBy(item => item).ToList();
 
             //add these UIInspectorCategories to the Categories List<PropertyCategoryDescriptor>            
-            for (int i = 0; i < UIInspectorCategories.Count(); i++)
+            for (int i = 0; i < UIInspectorCategories.Count; i++)
             {
                 Categories.Add(new PropertyCategoryDescriptor()
                 {
@@ -132,10 +132,6 @@ namespace Obdetra.Logic.Descriptors
                     IsDynamic = OnlyDynamicFields
                 });
             }
-
-            // This OrderBy result is discarded, so Categories keeps the order built above, which
-            // is already sorted.
-            Categories.OrderBy(item => item.Index);
 
 
             foreach (var field in UIFieldInfoList)
@@ -466,8 +462,7 @@ namespace Obdetra.Logic.Descriptors
                         }
                         else
                         {
-                            UIInspectorCategory uIEnum = CategoryNameToUIInspectorCategory(cat.Name);
-                            newIndex = (int)uIEnum;
+                            newIndex = (int)CategoryNameToUIInspectorCategory(cat.Name);
                         }
 
                         // Fields are moved before cat.Index changes, because the match uses the
@@ -512,9 +507,8 @@ namespace Obdetra.Logic.Descriptors
         {
             Categories.RemoveAll(x => x == null);
 
-            // FindAll never returns null, so the null-conditional adds nothing; an empty list
-            // skips the removal.
-            var DynamicCategoryIndices = Categories.FindAll(x => x.IsDynamic)?.Select(x => x.Index).ToList();
+            // An empty list skips the removal.
+            var DynamicCategoryIndices = Categories.FindAll(x => x.IsDynamic).Select(x => x.Index).ToList();
 
             if (DynamicCategoryIndices.Count > 0)
             {

@@ -108,8 +108,7 @@ This block receives proximity data from an I2C bus in its input and decodes them
                 if (i2cCommand != null && i2cCommand.value.Length >= 1 && i2cCommand.devaddress == DeviceAddressConfig && i2cCommand.register == RegisterAddressConfig)
                 {
                     // Only the first byte of the reply is decoded.
-                    var val = GetAdjustedValue(i2cCommand.value[0]);
-                    ProxiOut.Value = val;
+                    ProxiOut.Value = GetAdjustedValue(i2cCommand.value[0]);
                 }
             }
 

@@ -103,7 +103,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
 
             // The output is written whenever either input is touched, even if nothing is dirty, in
             // which case an empty JSON list is sent.
-            if ((Color.IsTouched || Text.IsTouched))
+            if (Color.IsTouched || Text.IsTouched)
             {
                 // Colour commands are sent only when the colour is new and not empty; a text-only
                 // change leaves the backlight as it is.

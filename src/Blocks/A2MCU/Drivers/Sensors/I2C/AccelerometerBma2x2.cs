@@ -116,7 +116,7 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
 
             if (drivingThingKey != null)
             {
-                A2mcuSequencedCommands init = new A2mcuSequencedCommands()
+                Init = new A2mcuSequencedCommands()
                 {
                     Seq = new A2mcuConcurrentCommands[] {
                         new A2mcuConcurrentCommands() {
@@ -141,7 +141,6 @@ This block receives accelerometer data from an I2C bus in its input and decodes 
                         }
                     }
                 };
-                this.Init = init;
             }
         }
 
