@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-    
     /// <summary>
     /// Lifecycle state of a block; Uninitialized is the default value.
     /// </summary>

@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-    
     /// <summary>
     /// Processing state of a graph; Pending is the default value.
     /// </summary>

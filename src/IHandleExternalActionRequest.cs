@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-
     /// <summary>
     /// Implemented by blocks that accept action requests arriving from outside.
     /// </summary>

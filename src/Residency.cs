@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-
     /// <summary>
     /// Where a block runs; Unkown is the default value.
     /// </summary>

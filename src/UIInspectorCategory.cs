@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-
     /// <summary>
     /// Order here sets inspector category order, since categories sort by this value.
     /// </summary>

@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-    
     /// <summary>
     /// Palette groups for blocks; underscores in names are kept in display names.
     /// </summary>

@@ -1,7 +1,5 @@
 namespace Obdetra.Logic
 {
-    using Obdetra.API.Plegma;
-
     /// <summary>
     /// Kind of block action: event or control.
     /// </summary>

@@ -1,10 +1,7 @@
 namespace Obdetra.Logic.Descriptors
 {
     using System;
-    using System.Collections;
     using System.Collections.Generic;
-    using System.ComponentModel;
-    using System.Diagnostics.CodeAnalysis;
     using System.Drawing;
     using System.Linq;
     using System.Reflection;

@@ -1,5 +1,4 @@
 using Obdetra.API.Plegma;
-using Obdetra.Logic;
 
 namespace Obdetra.Logic.Blocks.Things
 {
