@@ -39,7 +39,7 @@ namespace Obdetra.Logic.Blocks.A2MCU
         {
             base.Validate(ResultOutput);
 
-            ///determine ThingKey
+            //determine ThingKey
             var drivingThing = Commands.ConnectedOutput?.OwnerBlock as BaseThings;
             // Both conditional accesses let an unconnected input or a non-thing source fall
             // through with a null key instead of throwing.

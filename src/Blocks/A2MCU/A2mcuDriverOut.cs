@@ -8,7 +8,7 @@ namespace Obdetra.Logic.Blocks.A2MCU
     /// Base Block for the blocks that drive peripherals connected on a MCU that:
     ///     a) produce MCU commands through one or more OutputIOs
     ///     b) has one or more ThingIn that can recieve MCU replies
-    ///     e.g. I2C sensor anci2c LCD
+    ///     e.g. I2C sensors and I2C LCDs
     /// </summary>
     public abstract class A2mcuDriverOut : A2mcuDriver
     {
@@ -35,7 +35,7 @@ namespace Obdetra.Logic.Blocks.A2MCU
         {
             base.Validate(ResultOutput);
 
-            ///determine ThingKey
+            //determine ThingKey
             foreach (var connectedInput in Commands.ConnectedInput)
             {
                 if (connectedInput.OwnerBlock.IsThingOut)

@@ -109,7 +109,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
                 // change leaves the backlight as it is.
                 if (!string.IsNullOrEmpty(color) && Color.IsDirty)
                 {
-                    /// -----------Color Commands--------------
+                    // -----------Color Commands--------------
                     var rgb = color.Split(',');
 
                     int i = 0;
@@ -167,7 +167,7 @@ The Inter-integrated Circuit (I2C) Protocol is a protocol intended to allow mult
 
                 }
 
-                /// -----------Text Commands--------------
+                // -----------Text Commands--------------
                 if (!string.IsNullOrEmpty(txt) && Text.IsDirty)
                 {
                     // All three writes to register 0x80 go before the text in this order: clear,
