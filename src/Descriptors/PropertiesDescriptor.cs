@@ -130,7 +130,6 @@ namespace Obdetra.Logic.Descriptors
                 });
             }
 
-
             foreach (var field in UIFieldInfoList)
             {
                 // Lookup here uses inherit=false while the filter above used inherit=true; an
